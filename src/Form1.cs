@@ -16,7 +16,7 @@ namespace Jumurdzsakgyurujetelepito2
         const string baseUrl = "https://downloads.example/JumurdzsakGyuruje/";
         int currentStep = 1;
         string installPath = "";
-        string jsonUrl = "https://downloads.example/JumurdzsakGyuruje/files.json";
+        string jsonUrl = Properties.Settings.Default.JsonUrl;
         public Form1()
         {
             InitializeComponent();

@@ -12,5 +12,14 @@ namespace Jumurdzsakgyurujetelepito2.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://downloads.example/JumurdzsakGyuruje/files.json")]
+        public string JsonUrl {
+            get {
+                return ((string)(this["JsonUrl"]));
+            }
+        }
     }
 }
