@@ -95,11 +95,13 @@ public sealed class InstallerTests : IClassFixture<StandInServer>, IDisposable
     // Writes the list and the files that the stand-in serves; each file holds its own name.
     void Serve(string list, params string[] files)
     {
-        foreach (string file in files.Append("JumurdzsakGyuruje/files.json"))
+        string listFolder = Directory.CreateDirectory(Path.Combine(server.Folder, "JumurdzsakGyuruje")).FullName;
+        File.WriteAllText(Path.Combine(listFolder, "files.json"), list);
+        foreach (string file in files)
         {
             string path = Path.Combine(server.Folder, file);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, file.EndsWith("files.json") ? list : file);
+            File.WriteAllText(path, file);
         }
     }
 
