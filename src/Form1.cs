@@ -161,6 +161,7 @@ namespace Jumurdzsakgyurujetelepito2
             Label lblSpace = Controls["lblSpace"] as Label;
             ProgressBar progressBar = Controls["progressBar"] as ProgressBar;
             Label lblStatus = Controls["lblStatus"] as Label;
+            Button btnNext = Controls["btnNext"] as Button;
 
             switch (currentStep)
             {
@@ -207,6 +208,8 @@ namespace Jumurdzsakgyurujetelepito2
                         lblStatus.Text = "Letöltés ...";
                         btnCancel.Visible = true;
                         this.cts = new CancellationTokenSource();
+                        // Next stays off while the download runs, so a second click can't start another.
+                        btnNext.Enabled = false;
                         try
                         {
                             await DownloadFilesFromJson(
@@ -223,6 +226,18 @@ namespace Jumurdzsakgyurujetelepito2
                             btnCancel.Visible = false;
                             progressBar.Visible = false;
                             return;
+                        }
+                        catch (Exception ex)
+                        {
+                            // The list or a file failed. currentStep stays 3 here too, so Next retries.
+                            btnCancel.Visible = false;
+                            progressBar.Visible = false;
+                            MessageBox.Show("A letöltés nem sikerült:\n" + ex.Message, "Hiba", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            return;
+                        }
+                        finally
+                        {
+                            btnNext.Enabled = true;
                         }
 
                         // After a successful download, this increment and the one below both run,
@@ -265,6 +280,7 @@ namespace Jumurdzsakgyurujetelepito2
                 // argument.
                 string baseFull = Path.GetFullPath(string.IsNullOrEmpty(localPath) ? "." : localPath);
 
+                int failed = 0;
                 Stopwatch sw = new Stopwatch();
                 sw.Start();
                 for (int i = 0; i < files.Count; i++)
@@ -288,7 +304,7 @@ namespace Jumurdzsakgyurujetelepito2
 
                     if (!IsInsideFolder(baseFull, localFile))
                     {
-                        lblStatus.Text = $"Hiba a fájl letöltésénél: {file}\nHátralévő idő: {timeLeft.Minutes:D2}:{timeLeft.Seconds:D2}";
+                        lblStatus.Text = $"Hiba a fájl letöltésénél: {file}\nHátralévő idő: {(int)timeLeft.TotalMinutes:D2}:{timeLeft.Seconds:D2}";
                         // DoEvents lets the label repaint inside this UI-thread loop before the
                         // next await.
                         Application.DoEvents();
@@ -301,10 +317,10 @@ namespace Jumurdzsakgyurujetelepito2
 
 
                     // Kiírjuk a hátralévő időt
-                    lblStatus.Text = $"Letöltés: {file}\nHátralévő idő: {timeLeft.Minutes:D2}:{timeLeft.Seconds:D2}";
+                    lblStatus.Text = $"Letöltés: {file}\nHátralévő idő: {(int)timeLeft.TotalMinutes:D2}:{timeLeft.Seconds:D2}";
                     Application.DoEvents(); // hogy UI frissüljön
                     // The catch-all also absorbs cancellation during a transfer. The token check
-                    // at the top of the next iteration then throws it to the caller.
+                    // at the top of the next iteration, or after the loop, then throws it to the caller.
                     try
                     {
                         // ResponseHeadersRead streams the body straight into the file instead of
@@ -324,15 +340,20 @@ namespace Jumurdzsakgyurujetelepito2
                     }
                     catch
                     {
-                        lblStatus.Text = $"Hiba a fájl letöltésénél: {file}\nHátralévő idő: {timeLeft.Minutes:D2}:{timeLeft.Seconds:D2}";
+                        failed++;
+                        lblStatus.Text = $"Hiba a fájl letöltésénél: {file}\nHátralévő idő: {(int)timeLeft.TotalMinutes:D2}:{timeLeft.Seconds:D2}";
                         Application.DoEvents();
                     }
-                    // This runs for both successful and failed files. A failed file only shows a
-                    // status message and the loop moves on.
+                    // This runs for both successful and failed files. A failed file shows a status
+                    // message and is counted, and the loop moves on.
                     progressBar.Value++;
         
                 }
+                token.ThrowIfCancellationRequested();
                 sw.Stop();
+                // Failed files are reported once the rest are in, so the wizard doesn't report success.
+                if (failed > 0)
+                    throw new IOException($"{failed} fájl letöltése nem sikerült.");
             }
         }
 

@@ -154,7 +154,7 @@ public sealed class InstallerTests : IClassFixture<StandInServer>, IDisposable
     [Fact]
     public void DownloadWritesTheListedFilesInsideTheFolderOnly()
     {
-        Serve("[\"sub/a.txt\", \"../outside.txt\", \"../instX/b.txt\", \"missing.txt\"]",
+        Serve("[\"sub/a.txt\", \"../outside.txt\", \"../instX/b.txt\"]",
             "JumurdzsakGyuruje/sub/a.txt", "outside.txt", "instX/b.txt");
         // The trailing separator takes the other branch of the inside-the-folder test.
         CheckPlace(installPath + Path.DirectorySeparatorChar);
@@ -162,10 +162,22 @@ public sealed class InstallerTests : IClassFixture<StandInServer>, IDisposable
         WaitFor(() => Find("lblTitle").Text == "4. lépés: Telepítés befejezve!");
         Assert.Equal("JumurdzsakGyuruje/sub/a.txt", File.ReadAllText(Path.Combine(installPath, "sub", "a.txt")));
         Assert.Equal(new[] { installPath }, Directory.GetFileSystemEntries(temp));
-        Assert.False(File.Exists(Path.Combine(installPath, "missing.txt")));
         var bar = (ProgressBar)Find("progressBar");
-        Assert.Equal(4, bar.Maximum);
+        Assert.Equal(3, bar.Maximum);
         Assert.Equal(bar.Maximum, bar.Value);
+    }
+
+    [Fact]
+    public void AFailedFileOrListShowsTheErrorAndStaysOnStep3()
+    {
+        Serve("[\"missing.txt\", \"a.txt\"]", "JumurdzsakGyuruje/a.txt");
+        CheckPlace(installPath);
+        Assert.Equal("Hiba", PressAndCloseBox("btnNext"));
+        Assert.Equal("3. lépés: Telepítés folyamatban...", Find("lblTitle").Text);
+        Assert.True(File.Exists(Path.Combine(installPath, "a.txt")));
+        File.Delete(Path.Combine(server.Folder, "JumurdzsakGyuruje", "files.json"));
+        Assert.Equal("Hiba", PressAndCloseBox("btnNext"));
+        Assert.Equal("3. lépés: Telepítés folyamatban...", Find("lblTitle").Text);
     }
 
     [Fact]
@@ -174,6 +186,8 @@ public sealed class InstallerTests : IClassFixture<StandInServer>, IDisposable
         Serve("[\"a.txt\"]", "JumurdzsakGyuruje/a.txt");
         CheckPlace(installPath);
         Press("btnNext");
+        // Next is off while the download runs, so no second one starts that the cancel would miss.
+        Assert.False(Find("btnNext").Enabled);
         Assert.Equal("Megszakítva", PressAndCloseBox("btnCancel"));
         WaitFor(() => !Find("btnCancel").Visible);
         Assert.Equal("3. lépés: Telepítés folyamatban...", Find("lblTitle").Text);
