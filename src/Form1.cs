@@ -247,8 +247,8 @@ namespace Jumurdzsakgyurujetelepito2
                     btnCancel.Visible = false;
                     lblTitle.Text = "4. lépés: Telepítés befejezve!";
                     lblStatus.Text = "A telepítés sikeresen befejeződött.";
-                        progressBar.Visible = false;
-                        currentStep++;
+                    progressBar.Visible = false;
+                    currentStep++;
                     break;
 
                 case 5:
